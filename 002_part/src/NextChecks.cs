@@ -1,4 +1,5 @@
 using SecureSync.Core;
+namespace SecureSync.Core;
 
 /// <summary>
 /// Next-slice authority and durable-desktop checks.

@@ -160,7 +160,7 @@ CREATE TABLE IF NOT EXISTS settings(id TEXT PRIMARY KEY,value BLOB NOT NULL);
             return record is null ? null : record with { Payload = record.Metadata.IsSecret ? null : ReadStoredPayload(id) };
         }
     }
-    public (SyncRecord Record, string? ConflictID) DesktopMutation(SyncRecord incoming, SyncVersion? baseVersion, string mutationID, string peer)
+    public (SyncRecord Saved, string? Conflict) DesktopMutation(SyncRecord incoming, SyncVersion? baseVersion, string mutationID, string peer)
     {
         ValidateVersion(incoming.Version, peer);
         var meta = incoming.Metadata;
@@ -250,7 +250,7 @@ CREATE TABLE IF NOT EXISTS settings(id TEXT PRIMARY KEY,value BLOB NOT NULL);
         });
     }
 
-    public SyncRecord AddProtectedMetadata(string id, string title, string[] fields, SyncVersion? version = null)
+    public SyncRecord AddProtectedMetadata(string id, string title, string[]? fields = null, SyncVersion? version = null)
     {
         // Protected entries are created only on the host, and only for ids not yet present.
         if (!IsHost) throw new SyncException("vault_changes_require_host");
@@ -267,7 +267,7 @@ CREATE TABLE IF NOT EXISTS settings(id TEXT PRIMARY KEY,value BLOB NOT NULL);
                     Kind = "secret",
                     IsSecret = true,
                     BoardID = Boards(false).First(b => b.Protected).Id,
-                    CredentialFields = fields,
+                    CredentialFields = fields ?? [],
                     Source = "Windows"
                 },
                 Version = version ?? new(Wire.Milliseconds, 0, Node)
@@ -377,7 +377,7 @@ CREATE TABLE IF NOT EXISTS settings(id TEXT PRIMARY KEY,value BLOB NOT NULL);
         }
     }
 
-    public (SyncRecord Record, SyncVersion? BaseVersion, string MutationID) PrepareDesktop(string id)
+    public (SyncRecord Record, SyncVersion? BaseVersion, string MutationId) PrepareDesktop(string id)
     {
         lock (gate)
         {

@@ -275,7 +275,7 @@ internal sealed class Cipher(byte[] key) : IDisposable
 
 public static class Frames
 {
-    public static async Task<byte[]> Read(Stream stream, CancellationToken ct)
+    public static async Task<byte[]> Read(Stream stream, CancellationToken ct = default)
     {
         var header = new byte[4];
         await stream.ReadExactlyAsync(header, ct);
@@ -288,7 +288,7 @@ public static class Frames
         await stream.ReadExactlyAsync(body, ct);
         return body;
     }
-    public static async Task Write(Stream stream, byte[] body, CancellationToken ct)
+    public static async Task Write(Stream stream, byte[] body, CancellationToken ct = default)
     {
         if (body.Length is <= 0 or > 64 * 1024 * 1024) throw new SyncException("invalid_frame");
         var header = new byte[4];

@@ -40,15 +40,15 @@ public sealed class PeerRegistry : IDisposable
             Save(); return ticket;
         }
     }
-    public void Update(string id, bool vault, bool revoke = false)
+    public void Update(string id, bool allow, bool revoked = false)
     {
         lock(gate)
         {
             var index = peers.FindIndex(p => p.Id == id);
             if (index < 0) throw new SyncException("unauthorized_peer");
-            // Revocation is one-way: passing revoke as false never clears an existing revocation,
+            // Revocation is one-way: passing revoked as false never clears an existing revocation,
             // while secret access is overwritten each call.
-            peers[index] = peers[index] with { CanRequestSecrets = vault, Revoked = revoke || peers[index].Revoked }; Save();
+            peers[index] = peers[index] with { CanRequestSecrets = allow, Revoked = revoked || peers[index].Revoked }; Save();
         }
     }
     public SyncPeer Authorize(SyncRequest r)
