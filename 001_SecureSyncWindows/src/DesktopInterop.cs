@@ -1,4 +1,5 @@
 using System.Diagnostics;
+using System.IO;
 using System.Runtime.InteropServices;
 using System.Windows;
 using System.Windows.Interop;
@@ -7,7 +8,7 @@ namespace SecureSync.Windows;
 using Clipboard = System.Windows.Clipboard; using Vault = global::Windows.Security.Credentials.PasswordVault; using Credential = global::Windows.Security.Credentials.PasswordCredential;
 internal static class DesktopInterop
 {
- public const int Hotkey=0x312, ClipboardUpdate=0x031D;
+ public const int WM_HOTKEY=0x312, WM_CLIPBOARDUPDATE=0x031D, WM_MOUSEHWHEEL=0x020E;
  [DllImport("user32.dll")] internal static extern bool AddClipboardFormatListener(nint hwnd);
  [DllImport("user32.dll")] internal static extern bool RemoveClipboardFormatListener(nint hwnd);
  [DllImport("user32.dll")] internal static extern bool RegisterHotKey(nint hwnd,int id,uint modifiers,uint key);
@@ -74,4 +75,14 @@ internal static class DesktopInterop
   var transformed=new System.Windows.Media.Imaging.TransformedBitmap(image,new System.Windows.Media.ScaleTransform(scale,scale));
   using var mem=new MemoryStream();var enc=new System.Windows.Media.Imaging.PngBitmapEncoder();enc.Frames.Add(System.Windows.Media.Imaging.BitmapFrame.Create(transformed));enc.Save(mem);return mem.ToArray();
  }
+}
+/// <summary>
+/// Protected values in Windows' PasswordVault: one resource per profile directory, the record id as user name, the value as password.
+/// </summary>
+internal sealed class SecretVault(string profileDirectory)
+{
+ private readonly string resource="SecureSync "+Path.GetFullPath(profileDirectory);
+ public bool Has(SyncRecord record){try{return new Vault().FindAllByResource(resource).Any(c=>c.UserName==record.Metadata.Id);}catch(COMException){return false;}}
+ public ClipPayload ReadAfterConsent(SyncRecord record){var credential=new Vault().Retrieve(resource,record.Metadata.Id);credential.RetrievePassword();return ClipPayload.TextPayload(credential.Password);}
+ public void Save(SyncRecord record,ClipPayload payload)=>new Vault().Add(new Credential(resource,record.Metadata.Id,payload.Text??throw new SyncException("invalid_payload")));
 }

@@ -61,7 +61,7 @@ internal sealed partial class MainWindow : Window
         { if (busy) return; if (!workspace.IsHost) await Synchronize(true); else if (IsVisible) Refresh(); };
     }
 
-    private static Button Button(string label, RoutedEventHandler click)
+    internal static Button Button(string label, RoutedEventHandler click)
     {
         var button = new Button { Content = label, Padding = new Thickness(12, 7, 12, 7), Margin = new Thickness(4), Background = Surface, BorderBrush = new SolidColorBrush(Color.FromRgb(209, 217, 229)), BorderThickness = new Thickness(1) };
         button.Click += click;

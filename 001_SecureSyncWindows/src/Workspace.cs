@@ -99,7 +99,7 @@ sealed class Workspace : IAsyncDisposable
                 if (context.IsCancellationRequested || !AutomaticJev || Settings.CurrentHost != profile
                     || Settings.JevAutomaticCalls.GetValueOrDefault(quota) >= 20) break;
                 if (!StillCurrent(entry)) continue;
-                var input = JevJudgment.Name(entry.Canonical, candidates, allowCompensated: true);
+                var input = JevJudgment.Name(entry.Canonical, candidates, reviewedPublic: true);
                 string path = Path.Combine(Root, "jev-api-key.bin");
                 byte[] keyBytes = Protection.Read(path);
                 JevResult result;

@@ -132,7 +132,7 @@ public static class JevJudgment
         // no state is carried between calls.
         using var ownedHandler = new HttpClientHandler { AllowAutoRedirect = false, UseCookies = false };
         using var client = new HttpClient(ownedHandler) { Timeout = TimeSpan.FromSeconds(25) };
-        using var request = new HttpRequestMessage(HttpMethod.Post, "https://api.typesafe.ai/v1/systemone");
+        using var request = new HttpRequestMessage(HttpMethod.Post, Environment.GetEnvironmentVariable("SECURESYNC_JEV_ENDPOINT") ?? "https://api.typesafe.ai/v1/systemone");
         request.Headers.Authorization = new AuthenticationHeaderValue("Bearer", key);
         request.Content = new ByteArrayContent(content);
         request.Content.Headers.ContentType = new MediaTypeHeaderValue("application/json");
