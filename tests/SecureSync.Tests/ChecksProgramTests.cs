@@ -8,12 +8,14 @@ namespace SecureSync.Tests;
 
 public class ChecksProgramTests
 {
-    // The checks program as built beside the tests: the project reference copies it here.
-    internal static Process Start(string arguments, string? csv = null)
-    {
-        var info = new ProcessStartInfo(Environment.GetEnvironmentVariable("DOTNET_HOST_PATH") ?? "dotnet",
-            Path.Combine(AppContext.BaseDirectory, "SecureSync.Checks.dll") + " " + arguments)
+    // A program built beside the tests: the project references copy it here.
+    internal static ProcessStartInfo Program(string assembly, string arguments) =>
+        new(Environment.GetEnvironmentVariable("DOTNET_HOST_PATH") ?? "dotnet", Path.Combine(AppContext.BaseDirectory, assembly) + " " + arguments)
         { RedirectStandardOutput = true, RedirectStandardError = true };
+
+    private static Process Start(string arguments, string? csv = null)
+    {
+        var info = Program("SecureSync.Checks.dll", arguments);
         info.Environment.Remove("SECURESYNC_DICTIONARY_CSV_VALIDATION");
         if (csv is not null) info.Environment["SECURESYNC_DICTIONARY_CSV_VALIDATION"] = csv;
         return Process.Start(info)!;

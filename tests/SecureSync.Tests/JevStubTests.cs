@@ -17,8 +17,7 @@ public sealed class JevStubFixture : IDisposable
         probe.Start();
         var url = $"http://127.0.0.1:{((IPEndPoint)probe.LocalEndpoint).Port}/";
         probe.Stop();
-        process = Process.Start(new ProcessStartInfo(Environment.GetEnvironmentVariable("DOTNET_HOST_PATH") ?? "dotnet",
-            Path.Combine(AppContext.BaseDirectory, "JevStub.dll") + " " + url) { RedirectStandardOutput = true })!;
+        process = Process.Start(ChecksProgramTests.Program("JevStub.dll", url))!;
         if (process.StandardOutput.ReadLineAsync().Wait(TimeSpan.FromMinutes(1)) is false) throw new TimeoutException("Jev stand-in did not start");
         Environment.SetEnvironmentVariable("SECURESYNC_JEV_ENDPOINT", url);
     }
