@@ -111,7 +111,7 @@ internal sealed partial class MainWindow : Window
         shelf.SetValue(ScrollViewer.HorizontalScrollBarVisibilityProperty, ScrollBarVisibility.Auto);
         shelf.SetValue(ScrollViewer.VerticalScrollBarVisibilityProperty, ScrollBarVisibility.Disabled);
         shelf.ItemsPanel = (ItemsPanelTemplate)XamlReader.Parse("<ItemsPanelTemplate xmlns='http://schemas.microsoft.com/winfx/2006/xaml/presentation'><VirtualizingStackPanel Orientation='Horizontal'/></ItemsPanelTemplate>");
-        VirtualizingPanel.SetScrollUnit(shelf, ScrollUnit.Item);
+        VirtualizingPanel.SetScrollUnit(shelf, ScrollUnit.Pixel);
         shelf.Loaded += (_, _) => { if (ShelfScroller() is { } scroller) scroller.PanningMode = PanningMode.HorizontalOnly; };
         shelf.ItemTemplate = (DataTemplate)XamlReader.Parse("""
 <DataTemplate xmlns="http://schemas.microsoft.com/winfx/2006/xaml/presentation">

@@ -172,6 +172,7 @@ sealed class Workspace : IAsyncDisposable
         // longer holds.
         InvalidateJevContext();
         Store.SaveNames(Names);
+        seenNamesRevision = Store.NamesRevision;
     }
     public NameDictionary Names { get; private set; } = new();
     public void ObserveNames()

@@ -13,10 +13,12 @@ public static class DictionaryLearning
     /// <summary>
     /// The one word an edit replaced: the span between the common prefix and suffix, widened on
     /// both sides to whole words (a run of ASCII letters and digits, or of katakana). For example,
-    /// "Datastoreの設定" → "Data Storeの設定" gives ("Datastore", "Data Store").
+    /// "Datastoreの設定" → "Data Storeの設定" gives ("Datastore", "Data Store"). Both texts are
+    /// compared without their trailing line breaks, which the editor drops when it saves.
     /// </summary>
     public static ReplacementRule? Correction(string before, string after)
     {
+        (before, after) = (before.TrimEnd('\r', '\n'), after.TrimEnd('\r', '\n'));
         if (before == after) return null;
         var prefix = 0;
         while (prefix < before.Length && prefix < after.Length && before[prefix] == after[prefix]) prefix++;

@@ -6,8 +6,12 @@ namespace SecureSync.Tests;
 public class DictionaryLearningTests
 {
     [Fact]
-    public void CorrectionWidensTheEditToTheWholeWord() =>
+    public void CorrectionWidensTheEditToTheWholeWord()
+    {
         Assert.Equal(new ReplacementRule("Datastore", "Data Store"), DictionaryLearning.Correction("Datastoreの設定", "Data Storeの設定"));
+        // The stored clip keeps its line break; the editor's text has it trimmed.
+        Assert.Equal(new ReplacementRule("Github", "GitHub"), DictionaryLearning.Correction("Githubで共有\r\n", "GitHubで共有"));
+    }
 
     [Fact]
     public void CorrectionRefusesEditsThatAreNotOneWord()
