@@ -175,9 +175,9 @@ internal sealed partial class MainWindow : Window
         var updateTimer = new System.Windows.Threading.DispatcherTimer { Interval = TimeSpan.FromHours(24) };
         updateTimer.Tick += async (_, _) => await CheckForUpdate();
         updateTimer.Start();
-        if (!registered) status.Text = "Ctrl+Shift+Vは他のアプリが使用中です。通知領域から開けます。";
         if (workspace.IsHost && workspace.Settings.StartHostAutomatically) await ToggleHost();
         else if (!workspace.IsHost) await Synchronize(true);
+        if (!registered) status.Text = "Ctrl+Shift+Vは他のアプリが使用中です。通知領域から開けます。";
     }
 
     private nint Hook(nint hwnd, int message, nint w, nint l, ref bool handled)
@@ -754,7 +754,7 @@ internal sealed partial class MainWindow : Window
     {
         var head = version.Split('-', 2);
         var core = head[0].Split('.').Select(x => int.TryParse(x, out var n) ? n : 0).Concat(new[] { 0, 0, 0 }).Take(3).ToArray();
-        var kind = head.Length > 1 && int.TryParse(head[1].Split('.').Last(), out var ordinal) ? ordinal : int.MaxValue;
+        var kind = head.Length < 2 ? int.MaxValue : int.TryParse(head[1].Split('.').Last(), out var ordinal) ? ordinal : 0;
         return (core[0], core[1], core[2], kind);
     }
 

@@ -14,10 +14,15 @@ internal static class Protection
 
     public static void Write(string path, byte[] bytes)
     {
-        // Written beside the target and moved over it, so a crash never leaves half a file.
+        // Written beside the target and moved over it, so a crash never leaves half a file; a
+        // failed write or move removes the temporary file.
         var temporary = path + "." + Guid.NewGuid() + ".tmp";
-        File.WriteAllBytes(temporary, ProtectedData.Protect(bytes, null, DataProtectionScope.CurrentUser));
-        File.Move(temporary, path, true);
+        try
+        {
+            File.WriteAllBytes(temporary, ProtectedData.Protect(bytes, null, DataProtectionScope.CurrentUser));
+            File.Move(temporary, path, true);
+        }
+        catch { File.Delete(temporary); throw; }
     }
 
     /// <summary>The profile's 32-byte storage key, made at random on first use.</summary>

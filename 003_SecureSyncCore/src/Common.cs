@@ -167,10 +167,14 @@ internal sealed class Sqlite : IDisposable
     {
         // The flags 2 | 4 | 65536 are SQLITE_OPEN_READWRITE, SQLITE_OPEN_CREATE and
         // SQLITE_OPEN_FULLMUTEX.
-        Check(sqlite3_open_v2(path, out handle, 2 | 4 | 65536, 0));
-        sqlite3_busy_timeout(handle, 5000);
-        // WAL lets readers run alongside a writer. synchronous=FULL syncs on each commit.
-        Execute("PRAGMA journal_mode=WAL; PRAGMA synchronous=FULL;");
+        try
+        {
+            Check(sqlite3_open_v2(path, out handle, 2 | 4 | 65536, 0));
+            sqlite3_busy_timeout(handle, 5000);
+            // WAL lets readers run alongside a writer. synchronous=FULL syncs on each commit.
+            Execute("PRAGMA journal_mode=WAL; PRAGMA synchronous=FULL;");
+        }
+        catch { Dispose(); throw; }
     }
     private static void Check(int result)
     {

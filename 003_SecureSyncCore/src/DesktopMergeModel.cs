@@ -26,9 +26,9 @@ public static class DesktopMerge
         // Secret entries are never merged, and a mismatched Id is reported with the same code.
         if (current.Metadata.Id != incoming.Metadata.Id || current.Metadata.IsSecret || incoming.Metadata.IsSecret)
             throw new SyncException("secret_locked");
-        // An edit that carries no payload keeps the original blob, so a metadata-only edit does
-        // not count as clearing the content.
-        var local = incoming with { Payload = incoming.Payload ?? original?.Payload };
+        // An edit that carries no payload keeps the original blob of the same item, so a
+        // metadata-only edit does not count as clearing the content.
+        var local = incoming with { Payload = incoming.Payload ?? (original?.Metadata.Id == incoming.Metadata.Id ? original?.Payload : null) };
         // Two deletions agree even when their other fields differ.
         if (Same(local, current) || (local.Deleted && current.Deleted)) return new(current);
         // Without a matching base there is no way to tell which side changed, so any difference is

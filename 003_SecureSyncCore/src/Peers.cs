@@ -19,10 +19,14 @@ public sealed class PeerRegistry : IDisposable
     private void Save()
     {
         // Writing to a unique temporary file and then moving it over the target keeps a crash from
-        // leaving a half-written peer list.
+        // leaving a half-written peer list; a failed write or move removes the temporary file.
         var temporary = path + "." + Guid.NewGuid() + ".tmp";
-        File.WriteAllBytes(temporary, cipher.Seal(Wire.Encode(peers), "peers"));
-        File.Move(temporary, path, true);
+        try
+        {
+            File.WriteAllBytes(temporary, cipher.Seal(Wire.Encode(peers), "peers"));
+            File.Move(temporary, path, true);
+        }
+        catch { File.Delete(temporary); throw; }
     }
     public PairingTicket Add(string name, string host, int port, X509Certificate2 certificate)
     {
@@ -37,7 +41,9 @@ public sealed class PeerRegistry : IDisposable
             // name.
             if (string.IsNullOrWhiteSpace(name)) throw new SyncException("invalid_peer_name");
             peers.Add(new SyncPeer(id, ticket.Name, Wire.Hash(token), false, false));
-            Save(); return ticket;
+            // A failed save takes the peer back out, so the list stays as saved.
+            try { Save(); } catch { peers.RemoveAt(peers.Count - 1); throw; }
+            return ticket;
         }
     }
     public void Update(string id, bool allow, bool revoked = false)
@@ -48,7 +54,9 @@ public sealed class PeerRegistry : IDisposable
             if (index < 0) throw new SyncException("unauthorized_peer");
             // Revocation is one-way: passing revoked as false never clears an existing revocation,
             // while secret access is overwritten each call.
-            peers[index] = peers[index] with { CanRequestSecrets = allow, Revoked = revoked || peers[index].Revoked }; Save();
+            var saved = peers[index];
+            peers[index] = peers[index] with { CanRequestSecrets = allow, Revoked = revoked || peers[index].Revoked };
+            try { Save(); } catch { peers[index] = saved; throw; }
         }
     }
     public SyncPeer Authorize(SyncRequest r)

@@ -57,7 +57,11 @@ public record SyncVersion(long Wall = 0, long Counter = 0, string Node = "")
     /// When the clock has not moved past Wall, the wall time is kept and the counter rises. For
     /// example, Wall 1000 and Counter 2 with a clock reading of 999 give (1000, 3).
     /// </summary>
-    public SyncVersion Next(string node) => new(Math.Max(Wall, Wire.Milliseconds), Wire.Milliseconds > Wall ? 0 : Counter + 1, node);
+    public SyncVersion Next(string node)
+    {
+        var now = Wire.Milliseconds;
+        return new(Math.Max(Wall, now), now > Wall ? 0 : Counter + 1, node);
+    }
 }
 
 public sealed record ClipboardPart
