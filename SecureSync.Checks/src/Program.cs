@@ -4,7 +4,7 @@ using System.Security.Authentication;
 using System.Net.Security;
 using System.Text;
 using System.Text.Json;
-using static SecureSync.Core.NextChecks;
+using static SecureSync.Core.MergeChecks;
 using static SecureSync.Core.Wire;
 using System.Security.Cryptography;
 using System.Security.Cryptography.X509Certificates;

@@ -2,9 +2,9 @@ using SecureSync.Core;
 namespace SecureSync.Core;
 
 /// <summary>
-/// Next-slice authority and durable-desktop checks.
+/// Checks of how peers' changes merge: the shared dictionary, and desktop mutations on the host.
 /// </summary>
-internal static class NextChecks
+internal static class MergeChecks
 {
     internal static void Dictionary(Action<bool, string> check)
     {
