@@ -193,7 +193,7 @@ internal class Program
             // The declared length is 64 MiB + 1 = 67,108,865, and a stream holding only the 4-byte
             // prefix must be rejected from the header alone, before a buffer of that size is
             // allocated.
-            BinaryPrimitives.WriteInt32BigEndian(oversized, 64 * 1024 * 1024 + 1);
+            BinaryPrimitives.WriteInt32BigEndian(oversized, MaxFrame + 1);
             try { await Frames.Read(new MemoryStream(oversized)); throw new Exception("oversize accepted"); }
             catch (SyncException) { checks.Add("oversize frame rejected before allocation"); }
             // The header declares 4 bytes, but only 1 follows, so reading the body hits end of

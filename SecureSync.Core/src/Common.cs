@@ -287,14 +287,14 @@ public static class Frames
         // The length header is a big-endian Int32. It is checked before allocating, so a hostile
         // size cannot force an allocation over 64 MiB. Empty frames are rejected on both read and
         // write.
-        if (size is <= 0 or > 64 * 1024 * 1024) throw new SyncException("invalid_frame");
+        if (size is <= 0 or > Wire.MaxFrame) throw new SyncException("invalid_frame");
         var body = new byte[size];
         await stream.ReadExactlyAsync(body, ct);
         return body;
     }
     public static async Task Write(Stream stream, byte[] body, CancellationToken ct = default)
     {
-        if (body.Length is <= 0 or > 64 * 1024 * 1024) throw new SyncException("invalid_frame");
+        if (body.Length is <= 0 or > Wire.MaxFrame) throw new SyncException("invalid_frame");
         var header = new byte[4];
         BinaryPrimitives.WriteInt32BigEndian(header, body.Length);
         await stream.WriteAsync(header, ct);

@@ -59,7 +59,7 @@ public sealed class HostProtocol {
                     // A record that alone, with the 1024 reserve, reaches 64 MiB minus 1024 fails
                     // the whole request, since stopping early is only done after at least one
                     // record was added.
-                    if(bodyBytes + size >= 64 * 1024 * 1024 - 1024) throw new SyncException("body_too_large");
+                    if(bodyBytes + size >= Wire.MaxFrame - 1024) throw new SyncException("body_too_large");
                     bodies.Add(record); bodyBytes += size;
                 }
                 return response with { Records = bodies.ToArray() };

@@ -9,7 +9,7 @@ namespace SecureSync.Core;
 
 public static class Wire
 {
-    public const int MaxFrame = 67108864; // 64M文字
+    public const int MaxFrame = 67108864; // 64 MiB
     public static readonly JsonSerializerOptions Json = new()
     {
         PropertyNamingPolicy = JsonNamingPolicy.CamelCase,
