@@ -105,7 +105,7 @@ public sealed class HostProtocol {
             case "merge":
                 SyncRecord merged = request.Record ?? throw new SyncException("invalid_import");
                 var outcome = store.DesktopMutation(merged, request.BaseVersion, request.MutationID ?? throw new SyncException("invalid_import"), peer.Id);
-                return response with { Accepted = true, Record = ClipStore.Catalog(outcome.Item1), ConflictID = outcome.Item2 };
+                return response with { Accepted = true, Record = ClipStore.Catalog(outcome.Saved), ConflictID = outcome.Conflict };
             case "dictionary": return response with { Dictionary = request.Dictionary == null ? store.LoadNames().SharingSnapshot() : store.MergeSharedDictionary(request.Dictionary) };
             case "fingerprints":
                 // Unlike bodies, an empty id list is accepted here and gives an empty map; secret,
