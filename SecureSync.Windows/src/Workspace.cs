@@ -77,9 +77,9 @@ sealed class Workspace : IAsyncDisposable
         var candidates = Wire.Clone(Names.Entries
             .Where(e => e.Confirmed && e.PublicTerm)
             .OrderByDescending(e => e.Observations.Count).Take(20).ToArray());
-        var accepted = Wire.Clone(Names.Entries.Where(e =>
+        var unconfirmed = Wire.Clone(Names.Entries.Where(e =>
             !e.Confirmed && e.PublicTerm && e.Observations.Count >= 3 && !automaticChecked.Contains(e.Id)).Take(3).ToArray());
-        if (candidates.Length == 0 || accepted.Length == 0) return;
+        if (candidates.Length == 0 || unconfirmed.Length == 0) return;
         // Quota keys are local calendar dates, so the daily count resets at local midnight.
         string quota = DateTime.Now.ToString("yyyy-MM-dd");
         string profile = Settings.CurrentHost; CancellationToken context = JevContextToken;
@@ -94,7 +94,7 @@ sealed class Workspace : IAsyncDisposable
         automaticBusy = true; lastAutomaticJev = DateTimeOffset.Now;
         try
         {
-            foreach (NameEntry entry in accepted)
+            foreach (NameEntry entry in unconfirmed)
             {
                 if (context.IsCancellationRequested || !AutomaticJev || Settings.CurrentHost != profile
                     || Settings.JevAutomaticCalls.GetValueOrDefault(quota) >= 20) break;
@@ -126,11 +126,9 @@ sealed class Workspace : IAsyncDisposable
                 automaticChecked.Add(entry.Id);
                 var answer = result.Answers["name"];
                 if (answer.Choice == "none") continue;
-                // The choice key carries the candidate index after its first character.
-                string choiceKey = answer.Choice;
-                // The text after the first character is parsed as an index into the candidates
-                // array.
-                int chosenIndex = int.Parse(choiceKey[1..]);
+                // The choice key carries the candidate's index into the candidates array after its
+                // first character.
+                int chosenIndex = int.Parse(answer.Choice[1..]);
                 var target = candidates[chosenIndex];
                 // The chosen candidate must still encode to the same bytes as its snapshot; if it
                 // is gone, the null entry's encoding will not match either, and the answer is
@@ -154,7 +152,7 @@ sealed class Workspace : IAsyncDisposable
         catch { AutomaticStatus = "Jevの自動判定を保留しました。手元の候補は保持しています。"; }
         finally { automaticBusy = false; }
     }
-    public SecureSync.Core.ClipStore Store { get; private set; } = null!;
+    public ClipStore Store { get; private set; } = null!;
     public SecretVault Vault { get; private set; } = null!;
     public PairingTicket? Ticket { get; private set; }
     public PeerRegistry? Peers { get; private set; }
@@ -213,7 +211,7 @@ sealed class Workspace : IAsyncDisposable
         try
         {
         Ticket = IsLocalProfile() ? null : Wire.Decode<PairingTicket>(Protection.Read(Path.Combine(ProfileDirectory, "pairing.bin"))); Ticket?.Validate();
-        Store = new SecureSync.Core.ClipStore(ProfileDirectory, storageKey, Ticket?.PeerID ?? "windows", Ticket is null);
+        Store = new ClipStore(ProfileDirectory, storageKey, Ticket?.PeerID ?? "windows", Ticket is null);
         Vault = new SecretVault(ProfileDirectory);
         // Seen hashes belong to the previous profile's clips and must be rebuilt for this store.
         seenNames.Clear(); NamesReadError = false;
