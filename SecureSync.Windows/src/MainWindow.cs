@@ -92,7 +92,7 @@ internal sealed partial class MainWindow : Window
         header.Children.Add(Button("設定", (_, _) => SettingsWindow()));
         header.Children.Add(Button("辞書と検索", (_, _) => new IntelligenceWindow(this, workspace).ShowDialog()));
         grid.Children.Add(header);
-        var row2 = new DockPanel { LastChildFill = true, Margin = new Thickness(0, 12, 0, 12) };
+        var toolbar = new DockPanel { LastChildFill = true, Margin = new Thickness(0, 12, 0, 12) };
         var actions = new StackPanel { Orientation = Orientation.Horizontal };
         DockPanel.SetDock(actions, Dock.Right);
         actions.Children.Add(Button("＋ ボード", async (_, _) => await NewBoard()));
@@ -101,10 +101,10 @@ internal sealed partial class MainWindow : Window
         hostButton.Content = "同期を開始"; hostButton.Padding = new Thickness(12, 6, 12, 6); hostButton.Margin = new Thickness(4);
         hostButton.Click += async (_, _) => await ToggleHost();
         actions.Children.Add(hostButton);
-        row2.Children.Add(actions);
-        row2.Children.Add(new ScrollViewer { Content = boards, HorizontalScrollBarVisibility = ScrollBarVisibility.Auto, VerticalScrollBarVisibility = ScrollBarVisibility.Disabled });
-        Grid.SetRow(row2, 1);
-        grid.Children.Add(row2);
+        toolbar.Children.Add(actions);
+        toolbar.Children.Add(new ScrollViewer { Content = boards, HorizontalScrollBarVisibility = ScrollBarVisibility.Auto, VerticalScrollBarVisibility = ScrollBarVisibility.Disabled });
+        Grid.SetRow(toolbar, 1);
+        grid.Children.Add(toolbar);
         shelf.ItemsSource = cards;
         shelf.BorderThickness = new Thickness(0);
         shelf.Background = Brushes.Transparent;
@@ -343,12 +343,11 @@ internal sealed partial class MainWindow : Window
         if (file.ShowDialog(this) != true) return;
         await Run(async () =>
         {
-            var fileInfo = new FileInfo(file.FileName);
-            if (fileInfo.Length > 65_536) throw new SyncException("invalid_pairing");
+            if (new FileInfo(file.FileName).Length > 65_536) throw new SyncException("invalid_pairing");
             var bytes = await File.ReadAllBytesAsync(file.FileName, lifetime.Token);
             var ticket = Wire.Decode<PairingTicket>(bytes);
             ticket.Validate();
-            if (workspace.IsOwnHost(ticket)) throw new SyncException("このWindows自身の接続設定です。接続先のPC（Macなど）で作ったファイルを選んでください。");
+            if (workspace.IsOwnHost(ticket)) throw new SyncException(Workspace.OwnHostMessage);
             var confirmation = MessageBox.Show(this, "このホストPCを信頼して接続しますか？\n\n接続先：" + ticket.Host + ":" + ticket.Port + "\n証明書：" + ticket.CertificateSHA256 + "\n\nホスト側の設定と照合してください。接続後は通常履歴を共有します。", "接続先の確認", MessageBoxButton.OKCancel);
             if (confirmation != MessageBoxResult.OK) return;
             await workspace.ImportHost(file.FileName, lifetime.Token);
@@ -423,9 +422,8 @@ internal sealed partial class MainWindow : Window
             DesktopInterop.Copy(payload, record.Metadata.IsSecret); ownClipboard = DesktopInterop.GetClipboardSequenceNumber(); status.Text = "コピーしました";
             if (record.Metadata.IsSecret)
             {
-                var sequence = ownClipboard;
-                protectedClipboardSequence = sequence;
-                _ = ClearSecret(sequence);
+                protectedClipboardSequence = ownClipboard;
+                _ = ClearSecret(ownClipboard);
             }
             else
             {
@@ -752,10 +750,10 @@ internal sealed partial class MainWindow : Window
     // MAJOR, MINOR, PATCH, then the prerelease ordinal; a release sorts after its prereleases.
     private static (int, int, int, int) Order(string version)
     {
-        var head = version.Split('-', 2);
-        var core = head[0].Split('.').Select(x => int.TryParse(x, out var n) ? n : 0).Concat(new[] { 0, 0, 0 }).Take(3).ToArray();
-        var kind = head.Length < 2 ? int.MaxValue : int.TryParse(head[1].Split('.').Last(), out var ordinal) ? ordinal : 0;
-        return (core[0], core[1], core[2], kind);
+        var parts = version.Split('-', 2);
+        var core = parts[0].Split('.').Select(x => int.TryParse(x, out var n) ? n : 0).Concat(new[] { 0, 0, 0 }).Take(3).ToArray();
+        var prerelease = parts.Length < 2 ? int.MaxValue : int.TryParse(parts[1].Split('.').Last(), out var ordinal) ? ordinal : 0;
+        return (core[0], core[1], core[2], prerelease);
     }
 
     private static string SafeFileName(string value)
