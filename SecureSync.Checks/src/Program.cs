@@ -105,10 +105,9 @@ internal class Program
                 return;
             }
 
-            string temporary = Path.GetTempPath();
             // A fresh GUID directory per run keeps separate runs from sharing store or peer files.
             // The directory is not deleted, and its path is printed in the final JSON.
-            string directory = Path.Combine(temporary, $"securesync-windows-checks-{Guid.NewGuid()}");
+            string directory = Path.Combine(Path.GetTempPath(), $"securesync-windows-checks-{Guid.NewGuid()}");
             Directory.CreateDirectory(directory);
             Desktop(directory, Assert, Try);
             byte[] key = RandomNumberGenerator.GetBytes(32);
@@ -116,8 +115,8 @@ internal class Program
             // Uses the same directory and key as the host store, so peer records live in the host
             // profile.
             using var peers = new PeerRegistry(Path.Combine(directory, "host"), key);
-            using var certificate = RSA.Create(2048);
-            var request = new CertificateRequest("CN=SecureSync fixture", certificate, HashAlgorithmName.SHA256, RSASignaturePadding.Pkcs1);
+            using var certificateKey = RSA.Create(2048);
+            var request = new CertificateRequest("CN=SecureSync fixture", certificateKey, HashAlgorithmName.SHA256, RSASignaturePadding.Pkcs1);
             // The validity starts 5 minutes in the past so the certificate is already valid if
             // clocks differ slightly.
             using var owner = request.CreateSelfSigned(DateTimeOffset.UtcNow.AddMinutes(-5), DateTimeOffset.UtcNow.AddDays(1));
